@@ -46,7 +46,7 @@ public sealed class DriveShares
         File.Move(file + ".tmp", file, true);
     }
     /// <summary>Turn a share id plus a URL path into a full path, refusing anything outside the folder.</summary>
-    public string Resolve(string id, string relative, bool upload)
+    public string Resolve(string id, string relative, bool upload = false)
     {
         // Uses a snapshot from All, so a share removed meanwhile may still resolve once.
         var share = All.FirstOrDefault(s => s.Id == id) ?? throw new IOException("Share is no longer available.");
