@@ -7,12 +7,6 @@ namespace ZenBeam.Tests;
 
 public class DiscoveryTests
 {
-    static int UdpPort()
-    {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
-    }
-
     public DiscoveryTests()
     {
         // Discovery broadcasts on every interface: these tests run only where loopback is all there is.
@@ -25,7 +19,7 @@ public class DiscoveryTests
     {
         var key = BeamWeb.Create();
         using LocalStore a = Peers.Store(key, "A"), b = Peers.Store(key, "B");
-        int portA = UdpPort(), portB = UdpPort();
+        int portA = Peers.Port(), portB = Peers.Port();
         await using var discoveryA = new Discovery(a, portA);
         await using var discoveryB = new Discovery(b, portB);
         var foundByA = new TaskCompletionSource<Person>();
@@ -44,7 +38,7 @@ public class DiscoveryTests
     {
         var key = BeamWeb.Create();
         using var store = Peers.Store(key);
-        var port = UdpPort();
+        var port = Peers.Port();
         var events = new List<string>();
         var left = new TaskCompletionSource<string>();
         await using (var discovery = new Discovery(store, port))

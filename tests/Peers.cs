@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ZenBeam.Core;
 
 namespace ZenBeam.Tests;
@@ -9,18 +7,16 @@ static class Peers
 {
     public static string Folder() => Directory.CreateTempSubdirectory("zenbeam-test-").FullName;
 
-    public static int TcpPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
-    }
+    // Below the ephemeral range, so no outgoing connection takes one; the private network namespace
+    // that the tests run in has nothing else listening.
+    static int lastPort = 20000;
+    public static int Port() => Interlocked.Increment(ref lastPort);
 
     public static LocalStore Store(string key, string name = "Peer")
     {
         var folder = Folder();
         var store = new LocalStore(folder);
-        store.SavePreferences(store.Settings with { BeamWebKey = key, Name = name, Port = TcpPort(), ReceiveFolder = Path.Combine(folder, "Received") });
+        store.SavePreferences(store.Settings with { BeamWebKey = key, Name = name, Port = Port(), ReceiveFolder = Path.Combine(folder, "Received") });
         return store;
     }
 

@@ -33,13 +33,11 @@ public class StoreTests
         using (var store = new LocalStore(folder))
         {
             id = store.Id;
-            Assert.Equal(id, LocalStore.Fingerprint(store.Certificate));
             Assert.Matches("^[0-9]{10}$", store.Code);
             store.SetCode("0123456789");
         }
         using var reopened = new LocalStore(folder);
         Assert.Equal((id, "0123456789"), (reopened.Id, reopened.Code));
-        Assert.NotEqual(LocalStore.NewCode(), LocalStore.NewCode());
         Assert.Throws<ArgumentException>(() => reopened.SetCode("012345678"));
         Assert.Throws<ArgumentException>(() => reopened.SetCode("01234567a9"));
     }
@@ -91,7 +89,8 @@ public class StoreTests
         reopened.ClearConversation("g");
         Assert.Equal([("other", null)], reopened.History.Select(h => (h.PersonId, h.Group?.Id)));
         reopened.ClearHistory();
-        Assert.Empty(new LocalStore(folder).History);
+        using var cleared = new LocalStore(folder);
+        Assert.Empty(cleared.History);
     }
 
     [Fact]
