@@ -30,8 +30,10 @@ public class TransferTests
     }
 
     /// <summary>Sends a file and turns transfers off on the sending side once the first bytes are out.</summary>
-    static async Task<string> Interrupt(Pair pair, TaskCompletionSource<bool> ended)
+    static async Task<string> Interrupt(Pair pair)
     {
+        var ended = new TaskCompletionSource<bool>();
+        pair.ServiceB.TransferEnded += (id, ok, text) => ended.TrySetResult(ok);
         var source = Peers.File(Peers.Folder(), "movie.bin", 2_000_000);
         void Stop(TransferProgress p) { if (p.Done > 0) pair.A.SavePreferences(pair.A.Settings with { DisableTransfers = true }); }
         pair.ServiceA.Progress += Stop;
@@ -46,9 +48,7 @@ public class TransferTests
     public async Task InterruptedTransferResumesFromItsPartial()
     {
         await using var pair = await Pair.Connect();
-        var ended = new TaskCompletionSource<bool>();
-        pair.ServiceB.TransferEnded += (id, ok, text) => ended.TrySetResult(ok);
-        var source = await Interrupt(pair, ended);
+        var source = await Interrupt(pair);
         var starts = new ConcurrentQueue<long>();
         pair.ServiceA.Progress += p => starts.Enqueue(p.Done);
         var received = new TaskCompletionSource<string>();
@@ -62,9 +62,7 @@ public class TransferTests
     public async Task CorruptPartialFailsVerificationAndIsReset()
     {
         await using var pair = await Pair.Connect();
-        var ended = new TaskCompletionSource<bool>();
-        pair.ServiceB.TransferEnded += (id, ok, text) => ended.TrySetResult(ok);
-        var source = await Interrupt(pair, ended);
+        var source = await Interrupt(pair);
         var partial = Directory.GetFiles(Path.Combine(pair.B.Settings.ReceiveFolder, ".zenbeam-partials")).Single();
         using (var stream = File.OpenWrite(partial)) stream.WriteByte(0xFF);
         var error = await Assert.ThrowsAsync<IOException>(() => pair.ServiceA.SendFile(pair.ToB, source, "t2"));
