@@ -21,7 +21,7 @@ bob.FileReceived += (from, path) => file.TrySetResult($"{from.Name} sent {path}:
 alice.Start();
 bob.Start();
 
-var bobPerson = await alice.RefreshProfile(new Person("", "", "127.0.0.1", 47902));
+var bobPerson = await alice.RefreshProfile(new Person("", "", "127.0.0.1", bobStore.Settings.Port));
 Console.WriteLine($"BeamWeb {key}: Alice found {bobPerson.Name}");
 await alice.SendMessage(bobPerson, "Hello, Bob!");
 Console.WriteLine(await message.Task);
