@@ -88,6 +88,7 @@ public class StoreTests
         reopened.ClearConversation("p");
         reopened.ClearConversation("g");
         Assert.Equal([("other", null)], reopened.History.Select(h => (h.PersonId, h.Group?.Id)));
+        foreach (var entry in reopened.History) reopened.AddHistory(entry);
         reopened.ClearHistory();
         using var cleared = new LocalStore(folder);
         Assert.Empty(cleared.History);

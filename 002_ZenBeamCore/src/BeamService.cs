@@ -55,11 +55,11 @@ public sealed class BeamService : IAsyncDisposable{
         await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions{ServerCertificate=store.Certificate,ClientCertificateRequired=true,EnabledSslProtocols=SslProtocols.Tls12|SslProtocols.Tls13,CertificateRevocationCheckMode=X509RevocationMode.NoCheck},deadline.Token);
         var id=LocalStore.Fingerprint(ssl.RemoteCertificate??throw new AuthenticationException("Client identity missing."));
         var first=await Wire.Read(ssl,deadline.Token);
-        // The BeamWeb tag must be the first packet after TLS. Only after it matches does the
-        // peer's profile get read and trusted, so a device with a different key never reaches
-        // store.Trust.
-        if(first.Kind!="beamweb"||!BeamWeb.Matches(beamWebTag,first.Text)) throw new AuthenticationException("BeamWeb does not match. Join the same BeamWeb on both devices.");
-        await Wire.Write(ssl,new("beamweb-ok",null,beamWebTag),deadline.Token);
+        // The client's proof of the BeamWeb tag must be the first packet after TLS. Only after it
+        // matches does the peer's profile get read and trusted, so a device with a different key
+        // never reaches store.Trust.
+        if(first.Kind!="beamweb"||!BeamWeb.Matches(Proof("client",id,store.Id),first.Text)) throw new AuthenticationException("BeamWeb does not match. Join the same BeamWeb on both devices.");
+        await Wire.Write(ssl,new("beamweb-ok",null,Proof("server",id,store.Id)),deadline.Token);
         var p=await Wire.Read(ssl,deadline.Token);var person=Wire.Validate(p.Person,id,((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString());
         // The lease is taken before any work so that HasActiveTransfers already reports true while
         // a file, drive-get or drive-put request is being resolved.
@@ -155,7 +155,12 @@ public sealed class BeamService : IAsyncDisposable{
         }
     }
     private async Task EnterBeamWeb(SslStream ssl,CancellationToken ct)
-    {await Wire.Write(ssl,new("beamweb",null,beamWebTag),ct);var reply=await Wire.Read(ssl,ct);if(reply.Kind!="beamweb-ok"||!BeamWeb.Matches(beamWebTag,reply.Text))throw new IOException("BeamWeb does not match. Update both devices and use the same key.");}
+    {var server=LocalStore.Fingerprint(ssl.RemoteCertificate!);await Wire.Write(ssl,new("beamweb",null,Proof("client",store.Id,server)),ct);var reply=await Wire.Read(ssl,ct);if(reply.Kind!="beamweb-ok"||!BeamWeb.Matches(Proof("server",store.Id,server),reply.Text))throw new IOException("BeamWeb does not match. Update both devices and use the same key.");}
+    /// <summary>
+    /// Each side sends an HMAC of its role and both certificate Ids under the tag, not the tag itself,
+    /// so a host that is no member learns nothing to reuse, and echoing a proof never matches.
+    /// </summary>
+    private string Proof(string role,string clientId,string serverId)=>Convert.ToHexString(HMACSHA256.HashData(System.Text.Encoding.UTF8.GetBytes(beamWebTag),System.Text.Encoding.UTF8.GetBytes(role+":"+clientId+":"+serverId)));
     private IDisposable TrackFileRequest(bool active)
     {
         // The no-op lease lets callers always dispose the result with using, whether or not they

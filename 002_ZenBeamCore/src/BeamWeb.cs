@@ -25,9 +25,10 @@ public static class BeamWeb
     public static string Create() => string.Concat(Enumerable.Range(0, 5).Select(_ => "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"[RandomNumberGenerator.GetInt32("ABCDEFGHJKLMNPQRSTUVWXYZ23456789".Length)]));
     /// <summary>
     /// The public tag derived from the shared membership key. The key itself is never sent in discovery
-    /// packets, so people with only the visible network name cannot derive it.
+    /// packets, and the tag is a salted PBKDF2 hash of 600,000 rounds, so every guess at the key from a
+    /// captured tag is costly.
     /// </summary>
-    public static string Tag(string key) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("ZenBeam.BeamWeb.v1:" + Normalize(key))));
+    public static string Tag(string key) => Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(Normalize(key)), Encoding.UTF8.GetBytes("ZenBeam.BeamWeb.v1"), 600000, HashAlgorithmName.SHA256, 32));
     public static string RequireTag(string? key)
     {
         // Unlike Normalize, this does not trim, so a key stored with surrounding spaces is refused

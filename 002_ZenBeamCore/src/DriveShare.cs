@@ -65,13 +65,17 @@ public sealed class Discovery : IAsyncDisposable
     public event Action<string>? Error;
     public Discovery(LocalStore store, int discoveryPort = Port)
     {
-        beamWebTag = BeamWeb.RequireTag(store.Settings.BeamWebKey);
-        this.store = store;
-        this.discoveryPort = discoveryPort;
-        udp.EnableBroadcast = true;
-        // Binding to IPAddress.Any on the fixed port means a second instance on the same port
-        // fails here with a SocketException.
-        udp.Client.Bind(new IPEndPoint(IPAddress.Any, discoveryPort));
+        try
+        {
+            beamWebTag = BeamWeb.RequireTag(store.Settings.BeamWebKey);
+            this.store = store;
+            this.discoveryPort = discoveryPort;
+            udp.EnableBroadcast = true;
+            // Binding to IPAddress.Any on the fixed port means a second instance on the same port
+            // fails here with a SocketException.
+            udp.Client.Bind(new IPEndPoint(IPAddress.Any, discoveryPort));
+        }
+        catch { udp.Dispose(); sending.Dispose(); stop.Dispose(); throw; }
     }
     public static IEnumerable<UnicastIPAddressInformation> Interfaces() => NetworkInterface.GetAllNetworkInterfaces()
         .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
@@ -103,7 +107,10 @@ public sealed class Discovery : IAsyncDisposable
         {
             while (!stop.IsCancellationRequested)
             {
-                var result = await udp.ReceiveAsync(stop.Token);
+                // A socket error, such as a reset reported after a reply to a peer that has gone,
+                // drops that one packet instead of ending the loop.
+                UdpReceiveResult result;
+                try { result = await udp.ReceiveAsync(stop.Token); } catch (SocketException) { continue; }
                 // Oversized datagrams are dropped before parsing to bound the JSON work per
                 // packet.
                 if (result.Buffer.Length > 2048) continue;
@@ -124,7 +131,7 @@ public sealed class Discovery : IAsyncDisposable
                     // The address comes from the packet source, not from the beacon contents.
                     Found?.Invoke(new Person(b.Id, b.Name, result.RemoteEndPoint.Address.ToString(), b.Port, ""));
                 }
-                catch (JsonException) { }
+                catch (Exception ex) when (ex is JsonException or SocketException) { }
             }
         }
         catch (OperationCanceledException) { }

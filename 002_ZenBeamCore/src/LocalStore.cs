@@ -14,7 +14,8 @@ public sealed class LocalStore : IDisposable
  public Preferences Settings{get;private set;}
  public string Code{get{lock(gate) return vault.Code;}}
  public Person[] People{get{lock(gate) return vault.People.ToArray();}}
- public List<HistoryEntry> History{get;private set;}
+ List<HistoryEntry> history;
+ public List<HistoryEntry> History{get{lock(gate) return [..history];}}
  public LocalStore(string root)
  {
   this.root=Path.GetFullPath(root);
@@ -33,7 +34,7 @@ public sealed class LocalStore : IDisposable
    vault=new(Convert.ToBase64String(cert.Export(X509ContentType.Pfx)),NewCode(),[]);SaveVault();
   }
   var hist=Path.Combine(root,"history.dat");
-  History=File.Exists(hist)?JsonSerializer.Deserialize<List<HistoryEntry>>(WindowsProtection.Unprotect(File.ReadAllBytes(hist))):[];
+  history=File.Exists(hist)?JsonSerializer.Deserialize<List<HistoryEntry>>(WindowsProtection.Unprotect(File.ReadAllBytes(hist))):[];
   // The certificate is rebuilt from the saved PFX on every start, so the fingerprint Id stays the
   // same across runs.
   Certificate=new(Convert.FromBase64String(vault.Certificate),(string?)null,X509KeyStorageFlags.UserKeySet);
@@ -80,19 +81,19 @@ public sealed class LocalStore : IDisposable
  /// <summary>
  /// Only the newest 2000 entries are kept; at 2005, the oldest five are dropped before saving.
  /// </summary>
- public void AddHistory(HistoryEntry entry){lock(gate){History.Add(entry);if(History.Count>2000)History.RemoveRange(0,History.Count-2000);Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(History)));}}
+ public void AddHistory(HistoryEntry entry){lock(gate){history.Add(entry);if(history.Count>2000)history.RemoveRange(0,history.Count-2000);Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(history)));}}
  /// <summary>
  /// Message and group entries survive; every other kind counts as transfer history.
  /// </summary>
- public void ClearTransferHistory(){lock(gate){History.RemoveAll(h=>h.Kind is not("message-in"or"message-out"or"group-in"or"group-out"));Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(History)));}}
- public void ClearConversation(string id){lock(gate){History.RemoveAll(h=>h.PersonId==id||h.Group?.Id==id);Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(History)));}}
- public void ClearHistory(){lock(gate){History.Clear();Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(History)));}}
+ public void ClearTransferHistory(){lock(gate){history.RemoveAll(h=>h.Kind is not("message-in"or"message-out"or"group-in"or"group-out"));Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(history)));}}
+ public void ClearConversation(string id){lock(gate){history.RemoveAll(h=>h.PersonId==id||h.Group?.Id==id);Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(history)));}}
+ public void ClearHistory(){lock(gate){history.Clear();Atomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(history)));}}
  void SaveVault()=>Atomic("identity.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(vault)));
  /// <summary>
  /// If the folder vanished after loading, all three files are rewritten before the requested one,
  /// so a write never leaves a folder holding only one file.
  /// </summary>
- void Atomic(string name,byte[] bytes){if(!Directory.Exists(root)){Directory.CreateDirectory(root);if(loaded){WriteAtomic("identity.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(vault)));WriteAtomic("settings.json",JsonSerializer.SerializeToUtf8Bytes(Settings));WriteAtomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(History)));}}WriteAtomic(name,bytes);}
+ void Atomic(string name,byte[] bytes){if(!Directory.Exists(root)){Directory.CreateDirectory(root);if(loaded){WriteAtomic("identity.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(vault)));WriteAtomic("settings.json",JsonSerializer.SerializeToUtf8Bytes(Settings));WriteAtomic("history.dat",WindowsProtection.Protect(JsonSerializer.SerializeToUtf8Bytes(history)));}}WriteAtomic(name,bytes);}
  /// <summary>
  /// Writing to a temporary file and then replacing the real one means a crash leaves either the old
  /// or the new file, never a partial one.
