@@ -190,7 +190,7 @@ public sealed class BeamService : IAsyncDisposable{
     private async Task<Person> Send(Person destination,Packet request,FileStream? file,string transferId,CancellationToken ct)
     {
         using var membershipActivity=TrackFileRequest(request.Kind is "file" or "drive-get" or "drive-put");
-        if(!IPAddress.TryParse(destination.IP,out var host)||host.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork)throw new ArgumentException("Enter an IPv4 address.");
+        if(!IPAddress.TryParse(destination.IP,out var host)||host.AddressFamily!=AddressFamily.InterNetwork)throw new ArgumentException("Enter an IPv4 address.");
         using var deadline=CancellationTokenSource.CreateLinkedTokenSource(ct,stop.Token);deadline.CancelAfter(TimeSpan.FromSeconds(15));using var client=new TcpClient{NoDelay=true};
         await client.ConnectAsync(host,destination.Port,deadline.Token);
         // An empty Id accepts any certificate, so a first contact by IP works. Otherwise the

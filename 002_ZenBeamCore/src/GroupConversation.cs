@@ -73,7 +73,7 @@ public record GroupConversation(string Id, Person[] Members)
             // unicast address.
             if (m.Id != receiver.Id)
             {
-                if (!System.Net.IPAddress.TryParse(m.IP, out var address)
+                if (!IPAddress.TryParse(m.IP, out var address)
                     || address.AddressFamily != AddressFamily.InterNetwork
                     || address.Equals(IPAddress.Any)
                     || address.Equals(IPAddress.Broadcast))

@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using System.Threading.Channels;
 namespace ZenBeam.Core;
 
 /// <summary>
