@@ -97,7 +97,7 @@ public sealed class Discovery : IAsyncDisposable
     }
     private async Task SendBeacon(string kind, IPEndPoint target)
     {
-        var data = JsonSerializer.SerializeToUtf8Bytes(new Beacon("ZenBeam4", store.Id, store.Settings.Name, store.Settings.Port, kind, beamWebTag));
+        var data = JsonSerializer.SerializeToUtf8Bytes(new Beacon(BeamWeb.Protocol, store.Id, store.Settings.Name, store.Settings.Port, kind, beamWebTag));
         await sending.WaitAsync(stop.Token);
         try { await udp.SendAsync(data, target, stop.Token); } finally { sending.Release(); }
     }
