@@ -33,8 +33,7 @@ public sealed class BeamService : IAsyncDisposable{
                     socket.Close();
                     continue;
                 }
-                TcpClient acceptedClient=socket;
-                Task client=Task.Run(() => Handle(acceptedClient),stop.Token);
+                Task client=Task.Run(() => Handle(socket),stop.Token);
                 lock(clients)
                 {
                     // Completed tasks are pruned on each accept so the list only grows with live
