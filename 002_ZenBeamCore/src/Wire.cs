@@ -7,9 +7,9 @@ internal static class Wire
         var bytes = JsonSerializer.SerializeToUtf8Bytes(packet);
         if (bytes.Length > 131072)
             throw new IOException("Metadata too large.");
-        var h = new byte[4];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(h, bytes.Length);
-        await stream.WriteAsync(h, ct);
+        var header = new byte[4];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, bytes.Length);
+        await stream.WriteAsync(header, ct);
         await stream.WriteAsync(bytes, ct);
     }
     public static async Task<Packet> Read(Stream stream, CancellationToken ct)
@@ -23,14 +23,14 @@ internal static class Wire
             throw new IOException("Invalid metadata size.");
         var bytes = new byte[length];
         await stream.ReadExactlyAsync(bytes, ct);
-        var p = JsonSerializer.Deserialize<Packet>(bytes) ?? throw new IOException("Invalid metadata.");
-        if (p.Kind is null || p.Name is null || p.Text is null || p.Hash is null)
+        var packet = JsonSerializer.Deserialize<Packet>(bytes) ?? throw new IOException("Invalid metadata.");
+        if (packet.Kind is null || packet.Name is null || packet.Text is null || packet.Hash is null)
             throw new IOException("Invalid metadata fields.");
         // A peer reports failure as a packet of kind "error", surfaced as an exception carrying
         // its text.
-        if (p.Kind == "error")
-            throw new IOException(p.Text);
-        return p;
+        if (packet.Kind == "error")
+            throw new IOException(packet.Text);
+        return packet;
     }
     public static Person Validate(Person? p, string actualId, string ip)
     {
