@@ -116,20 +116,20 @@ public sealed class Discovery : IAsyncDisposable
                 if (result.Buffer.Length > 2048) continue;
                 try
                 {
-                    var b = JsonSerializer.Deserialize<Beacon>(result.Buffer);
+                    var beacon = JsonSerializer.Deserialize<Beacon>(result.Buffer);
                     // Packets from other networks, from this instance itself, or with malformed
                     // ids, names or ports are ignored silently.
-                    if (b?.Protocol != BeamWeb.Protocol || !BeamWeb.Matches(beamWebTag, b.BeamWeb) || b.Id == store.Id || b.Id?.Length != 64
-                        || !b.Id.All(Uri.IsHexDigit) || string.IsNullOrWhiteSpace(b.Name) || b.Name.Length > 50 || b.Name.Any(char.IsControl) || b.Port is < 1024 or > 65535) continue;
+                    if (beacon?.Protocol != BeamWeb.Protocol || !BeamWeb.Matches(beamWebTag, beacon.BeamWeb) || beacon.Id == store.Id || beacon.Id?.Length != 64
+                        || !beacon.Id.All(Uri.IsHexDigit) || string.IsNullOrWhiteSpace(beacon.Name) || beacon.Name.Length > 50 || beacon.Name.Any(char.IsControl) || beacon.Port is < 1024 or > 65535) continue;
                     // A departure is signalled by id only; no Found event follows.
-                    if (b.Kind == "bye") { Left?.Invoke(b.Id); continue; }
-                    if (b.Kind is not ("hello" or "search")) continue;
+                    if (beacon.Kind == "bye") { Left?.Invoke(beacon.Id); continue; }
+                    if (beacon.Kind is not ("hello" or "search")) continue;
                     // Replies to searches are rate-limited to one per 200 ms, so a burst of
                     // searches gets at most one reply in each window; the reply goes unicast to
                     // the asker.
-                    if (b.Kind == "search" && DateTime.UtcNow - lastReply > TimeSpan.FromMilliseconds(200)) { lastReply = DateTime.UtcNow; await SendBeacon("hello", result.RemoteEndPoint); }
+                    if (beacon.Kind == "search" && DateTime.UtcNow - lastReply > TimeSpan.FromMilliseconds(200)) { lastReply = DateTime.UtcNow; await SendBeacon("hello", result.RemoteEndPoint); }
                     // The address comes from the packet source, not from the beacon contents.
-                    Found?.Invoke(new Person(b.Id, b.Name, result.RemoteEndPoint.Address.ToString(), b.Port, ""));
+                    Found?.Invoke(new Person(beacon.Id, beacon.Name, result.RemoteEndPoint.Address.ToString(), beacon.Port, ""));
                 }
                 catch (Exception ex) when (ex is JsonException or SocketException) { }
             }
