@@ -59,23 +59,23 @@ public sealed class BeamService : IAsyncDisposable{
         // never reaches store.Trust.
         if(first.Kind!="beamweb"||!BeamWeb.Matches(Proof("client",id,store.Id),first.Text)) throw new AuthenticationException("BeamWeb does not match. Join the same BeamWeb on both devices.");
         await Wire.Write(ssl,new("beamweb-ok",null,Proof("server",id,store.Id)),deadline.Token);
-        var p=await Wire.Read(ssl,deadline.Token);var person=Wire.Validate(p.Person,id,((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString());
+        var request=await Wire.Read(ssl,deadline.Token);var person=Wire.Validate(request.Person,id,((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString());
         // The lease is taken before any work so that HasActiveTransfers already reports true while
         // a file, drive-get or drive-put request is being resolved.
-        using var activeRequest=TrackFileRequest(p.Kind is "file" or "drive-get" or "drive-put");
+        using var activeRequest=TrackFileRequest(request.Kind is "file" or "drive-get" or "drive-put");
         store.Trust(person);Profile?.Invoke(person);
-        switch(p.Kind)
+        switch(request.Kind)
         {
             case "drive-thumbnail":
                 if(store.Settings.DisableTransfers) throw new IOException("Transfers disabled.");
-                var thumbPath=Shares.Resolve(p.Share,p.Path,false);
+                var thumbPath=Shares.Resolve(request.Share,request.Path,false);
                 var thumb=Thumbnail?.Invoke(thumbPath)??[];
                 await Wire.Write(ssl,new("ok",store.Self(""),Convert.ToBase64String(thumb)),deadline.Token);
                 if((await Wire.Read(ssl,deadline.Token)).Kind!="done") throw new IOException("Confirmation missing.");
                 await CloseCompletedSession(ssl);
                 return;
             case "drive-list":
-                await Wire.Write(ssl,new("ok",store.Self(""),JsonSerializer.Serialize(ListDrive(p))),deadline.Token);
+                await Wire.Write(ssl,new("ok",store.Self(""),JsonSerializer.Serialize(ListDrive(request))),deadline.Token);
                 if((await Wire.Read(ssl,deadline.Token)).Kind!="done") throw new IOException("Confirmation missing.");
                 await CloseCompletedSession(ssl);
                 return;
@@ -83,7 +83,7 @@ public sealed class BeamService : IAsyncDisposable{
                 if(store.Settings.DisableTransfers) throw new IOException("Transfers disabled.");
                 // A download may run for hours, so the 15-second deadline is replaced with 12
                 // hours before packaging or sending starts.
-                var shared=Shares.Resolve(p.Share,p.Path);deadline.CancelAfter(TimeSpan.FromHours(12));
+                var shared=Shares.Resolve(request.Share,request.Path);deadline.CancelAfter(TimeSpan.FromHours(12));
                 if(Directory.Exists(shared))
                 {
                     // A folder is zipped into a unique staging directory, and the finally removes
@@ -97,22 +97,22 @@ public sealed class BeamService : IAsyncDisposable{
                 await SendFile(person,shared,"drive-"+Guid.NewGuid().ToString("N"),deadline.Token);break;
             case "drive-put":
                 if(store.Settings.DisableTransfers) throw new IOException("Transfers disabled.");
-                var folder=Shares.Resolve(p.Share,p.Path,true);
+                var folder=Shares.Resolve(request.Share,request.Path,true);
                 if(!Directory.Exists(folder)) throw new IOException("Folder unavailable.");
-                await ReceiveFile(ssl,person,p,deadline,folder);break;
+                await ReceiveFile(ssl,person,request,deadline,folder);break;
             case "group-message":
                 if(store.Settings.DisableMessages) throw new IOException("Messages are disabled on this device.");
-                if(string.IsNullOrWhiteSpace(p.Text)||p.Text.Length>8000) throw new IOException("Message must be 1–8000 characters.");
-                var group=(p.Group??throw new IOException("Group missing.")).Validate(person,store.Self(""));
-                GroupMessage?.Invoke(person,group,p.Text);break;
+                if(string.IsNullOrWhiteSpace(request.Text)||request.Text.Length>8000) throw new IOException("Message must be 1–8000 characters.");
+                var group=(request.Group??throw new IOException("Group missing.")).Validate(person,store.Self(""));
+                GroupMessage?.Invoke(person,group,request.Text);break;
             case "message":
                 if(store.Settings.DisableMessages) throw new IOException("Messages are disabled on this device.");
-                if(string.IsNullOrWhiteSpace(p.Text)||p.Text.Length>8000) throw new IOException("Message must be 1–8000 characters.");
-                Message?.Invoke(person,p.Text);break;
+                if(string.IsNullOrWhiteSpace(request.Text)||request.Text.Length>8000) throw new IOException("Message must be 1–8000 characters.");
+                Message?.Invoke(person,request.Text);break;
             case "file":
                 if(store.Settings.DisableTransfers) throw new IOException("Transfers are disabled on this device.");
-                if(p.Group!=null) p=p with{Group=p.Group.Validate(person,store.Self(""))};
-                await ReceiveFile(ssl,person,p,deadline);break;
+                if(request.Group!=null) request=request with{Group=request.Group.Validate(person,store.Self(""))};
+                await ReceiveFile(ssl,person,request,deadline);break;
             case "profile":
                 await Wire.Write(ssl,new("ok",store.Self("")),deadline.Token);
                 if((await Wire.Read(ssl,deadline.Token)).Kind!="done") throw new IOException("Confirmation missing.");
@@ -188,7 +188,7 @@ public sealed class BeamService : IAsyncDisposable{
     }
     private async Task<Person> Send(Person destination,Packet request,FileStream? file,string transferId,CancellationToken ct)
     {
-        using var membershipActivity=TrackFileRequest(request.Kind is "file" or "drive-get" or "drive-put");
+        using var fileRequestActivity=TrackFileRequest(request.Kind is "file" or "drive-get" or "drive-put");
         if(!IPAddress.TryParse(destination.IP,out var host)||host.AddressFamily!=AddressFamily.InterNetwork)throw new ArgumentException("Enter an IPv4 address.");
         using var deadline=CancellationTokenSource.CreateLinkedTokenSource(ct,stop.Token);deadline.CancelAfter(TimeSpan.FromSeconds(15));using var client=new TcpClient{NoDelay=true};
         await client.ConnectAsync(host,destination.Port,deadline.Token);
@@ -315,7 +315,7 @@ public sealed class BeamService : IAsyncDisposable{
     public Task<Person> DownloadDrive(Person person,DriveEntry entry,CancellationToken ct=default)=>Send(person,new("drive-get",store.Self(""),Share:entry.Share,Path:entry.Path),null,null,ct);
     public async Task UploadDrive(Person person,string share,string path,string filePath,CancellationToken ct=default)
     {
-        using var membershipActivity=TrackFileRequest(true);
+        using var fileRequestActivity=TrackFileRequest(true);
         if(store.Settings.DisableTransfers)throw new IOException("Transfers disabled.");
         await using var file=new FileStream(filePath,FileMode.Open,FileAccess.Read,FileShare.Read,131072,true);
         var hash=Convert.ToHexString(await SHA256.HashDataAsync(file,ct));file.Position=0;
